@@ -1,0 +1,58 @@
+using Godot;
+
+public partial class SlimeBall : Area2D
+{
+	/// <summary>
+	/// Degrees keep growing without wrapping, adding 100 each second.
+	/// </summary>
+	double rotation = 0;
+	double rotation_rate = 100;
+	public Vector2 direction;
+	public PlayerChar player;
+
+	Sprite2D sprite;
+
+	[Export]
+	float movement_speed = 200;
+	float life_time = 0;
+
+	// Called when the node enters the scene tree for the first time.
+	public override void _Ready()
+	{
+		sprite = GetNode<Sprite2D>("Sprite2D");
+
+		BodyEntered += OnAreaEntered;
+
+	}
+
+	// Called every frame. 'delta' is the elapsed time since the previous frame.
+	public override void _Process(double delta)
+	{
+		// Add rotation
+		rotation += rotation_rate*delta;
+		RotationDegrees = (float)rotation;
+		Vector2 movement = direction * movement_speed * (float)delta;
+		Position += movement;
+
+		life_time += (float)(delta);
+		// Freed after five seconds of summed frame time, even if nothing was hit.
+		if (life_time >= 5)
+		{
+			QueueFree();
+		}
+	}
+
+	void OnAreaEntered(Node2D area)
+	{
+		GD.Print(area.Name);
+		if (area is PlayerChar)
+		{
+			GD.Print("Hit Player!");
+			((PlayerChar)area).TakeDamage();
+		}
+
+		// Freed on touching any body, not only a PlayerChar.
+		QueueFree();
+	}
+
+}
