@@ -1,0 +1,9 @@
+public enum Mask
+{
+	SLIME,
+	JUMB,
+	KAZZOUREET,
+	TOX,
+	KRIT,
+	PHAZO
+}
