@@ -30,7 +30,7 @@ public partial class PlayerChar : CharacterBody2D
 	}
 
 	/// <summary>
-	/// Keeps the last nonzero horizontal input, so facing and firing direction persist while idle;
+	/// Keeps the sign of the last nonzero horizontal input, so facing and firing direction persist while idle;
 	/// Y stays 0.
 	/// </summary>
 	Vector2 forward_vec = new Vector2(1, 0);
@@ -55,9 +55,7 @@ public partial class PlayerChar : CharacterBody2D
 		if (direction != Vector2.Zero)
 		{
 			velocity = direction * SPEED;
-			// Diagonal input copies a fractional X, e.g. about 0.707, so later balls move at about
-			// 141 instead of 200.
-			if (direction.X != 0) forward_vec.X = direction.X;
+			if (direction.X != 0) forward_vec.X = Mathf.Sign(direction.X);
 
 			// Play animations
 			animationPlayer.Play("walk_left");

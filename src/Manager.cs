@@ -155,6 +155,7 @@ public partial class Manager : Node
 		foreach(var children in GetChildren()){
 				children.QueueFree();
 		}
+		infectnpc = 0;
 		// Rounds up, so 0.1 of 50 gives 5 infected, and 0.1 of 45 gives 4.5, which becomes 5.
 		double infectcount = Math.Ceiling(ratio_of_infected * number_of_npcs);
 		for (int i = 0; i < number_of_npcs; i++)

@@ -341,7 +341,7 @@ public partial class PlayerChar : CharacterBody2D
 	public void TakeDamage()
 	{
 		remainingLife--;
-		if (remainingLife > 0)
+		if (remainingLife >= 0)
 		{
 			// Make the most recently added heart empty
 			allHearts[remainingLife].Texture = emptyHeartTexture;
