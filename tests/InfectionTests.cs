@@ -27,8 +27,11 @@ public class InfectionTests
 		GD.Seed(7);
 		foreach (var action in new[] { "move_left", "move_right", "move_up", "move_down", "attack", "mask_toggle", "pause" })
 			Input.ActionRelease(action);
-		return Run(Program.Start(), "click StartButton", "click InstructionScreen/RealStartButton", "wait 3");
+		return Play(Program.Start());
 	}
+
+	// From the title scene into a game whose crowd has spawned.
+	static SceneTree Play(SceneTree tree) => Run(tree, "click StartButton", "click InstructionScreen/RealStartButton", "wait 3");
 
 	// Puts npc in front of the player, under the mouse, and attacks.
 	static void Attack(SceneTree tree, Npc npc)
@@ -300,7 +303,7 @@ public class InfectionTests
 		Run(Lose(tree), "wait 50", "click PlayerChar/UI/GameOverScreen/TitleButton", "wait 1");
 		Assert.Equal(Program.TitleScenePath, tree.CurrentScene.SceneFilePath);
 		Assert.False(tree.Paused);
-		Lose(Run(tree, "click StartButton", "click InstructionScreen/RealStartButton", "wait 3"));
+		Lose(Play(tree));
 		Run(tree, "wait 50", "click PlayerChar/UI/GameOverScreen/QuitButton");
 		Assert.Equal(0, tree.ExitCode);
 	}
@@ -323,7 +326,7 @@ public class InfectionTests
 		Run(tree, "press pause", "wait 1", "release pause", "click PlayerChar/UI/PauseScreen/PauseTitleButton", "wait 1");
 		Assert.Equal(Program.TitleScenePath, tree.CurrentScene.SceneFilePath);
 		Assert.False(tree.Paused);
-		Run(tree, "click StartButton", "click InstructionScreen/RealStartButton", "wait 3", "press pause", "wait 1", "release pause");
+		Run(Play(tree), "press pause", "wait 1", "release pause");
 		Run(tree, "click PlayerChar/UI/PauseScreen/PauseQuitButton");
 		Assert.Equal(0, tree.ExitCode);
 	}
