@@ -42,7 +42,7 @@ public partial class PlayerChar : CharacterBody2D
 
 		// Returning here skips attacks, abilities, mask changes and MoveAndSlide while controls
 		// are off or a menu is open.
-		if (!controllerIsActive || mask_manager.in_menu)
+		if (!controllerIsActive || mask_manager != null && mask_manager.in_menu)
 		{
 			velocity.X = 0;
 			velocity.Y = 0;
@@ -93,16 +93,16 @@ public partial class PlayerChar : CharacterBody2D
 		// ActivateAbility runs every frame while held, and once more on release below.
 		if (Input.IsActionPressed("ui_ability"))
 		{
-			mask_manager.ActivateAbility();
+			mask_manager?.ActivateAbility();
 		}
 		else
 		{
-			mask_manager.StopOutline();
+			mask_manager?.StopOutline();
 		}
 
 		if (Input.IsActionJustReleased("ui_ability"))
 		{
-			if (mask_manager.ActivateAbility())
+			if (mask_manager != null && mask_manager.ActivateAbility())
             {
 				Ability();
 			}
@@ -112,12 +112,12 @@ public partial class PlayerChar : CharacterBody2D
 		// vector.
 		if (Input.IsActionJustPressed("ui_down"))
 		{
-			mask_manager.DecreaseMask();
+			mask_manager?.DecreaseMask();
 		}
 
 		if (Input.IsActionJustPressed("ui_up"))
 		{
-			mask_manager.IncreaseMask();
+			mask_manager?.IncreaseMask();
 		}
 
 		Velocity = velocity;
@@ -163,7 +163,7 @@ public partial class PlayerChar : CharacterBody2D
 		//ability instance
 		var instance = (ability_slime)ability.Instantiate();
 
-		Player player = (Player)GetParent();
+		Player player = GetParent() as Player;
 		if (player != null)
         {
 			var player_instance = player.ActivateAbility();
@@ -185,7 +185,7 @@ public partial class PlayerChar : CharacterBody2D
 		//ability instance
 		var instance = (ability_base)ability.Instantiate();
 
-		Player player = (Player)GetParent();
+		Player player = GetParent() as Player;
 		if (player != null)
 		{
 			var player_instance = player.ActivateAbility();
@@ -204,7 +204,7 @@ public partial class PlayerChar : CharacterBody2D
 		//ability instance
 		var instance = (ability_base)ability.Instantiate();
 
-		Player player = (Player)GetParent();
+		Player player = GetParent() as Player;
 		if (player != null)
 		{
 			var player_instance = player.ActivateAbility();
@@ -223,7 +223,7 @@ public partial class PlayerChar : CharacterBody2D
 		//ability instance
 		var instance = (ability_base)ability.Instantiate();
 
-		Player player = (Player)GetParent();
+		Player player = GetParent() as Player;
 		if (player != null)
 		{
 			var player_instance = player.ActivateAbility();
@@ -242,7 +242,7 @@ public partial class PlayerChar : CharacterBody2D
 		//ability instance
 		var instance = (ability_base)ability.Instantiate();
 
-		Player player = (Player)GetParent();
+		Player player = GetParent() as Player;
 		if (player != null)
 		{
 			var player_instance = player.ActivateAbility();
@@ -261,7 +261,7 @@ public partial class PlayerChar : CharacterBody2D
 		//ability instance
 		var instance = (ability_base)ability.Instantiate();
 
-		Player player = (Player)GetParent();
+		Player player = GetParent() as Player;
 		if (player != null)
 		{
 			var player_instance = player.ActivateAbility();

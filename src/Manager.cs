@@ -84,9 +84,11 @@ public partial class Manager : Node
 					foreach(Polygon2D otherpoly in theTables){
 						GD.Print(p);
 						GD.Print(otherpoly);
-						if (Geometry2D.IsPointInPolygon(ppos, otherpoly.Polygon))
+						// The other table's points are offsets from its own position.
+						if (Geometry2D.IsPointInPolygon(ppos - otherpoly.GlobalPosition, otherpoly.Polygon))
 						{
 							GD.Print("Inside!");
+							valid = false;
 						}else{
 							GD.Print("Outside!");
 						}
@@ -120,6 +122,11 @@ public partial class Manager : Node
 						valid = false;
 						break;
 					}
+					// Area overlaps are only updated on physics steps, so each corner is also checked
+					// against the tables and chairs placed so far.
+					foreach(Polygon2D otherpoly in theTables){
+						if (Geometry2D.IsPointInPolygon(ppos - otherpoly.GlobalPosition, otherpoly.Polygon)) valid = false;
+					}
 				}
 				
 
@@ -127,6 +134,7 @@ public partial class Manager : Node
 				// navigation region.
 				if (chairarea.GetOverlappingAreas().Count != 0) valid = false;
 			}
+			theTables.Add(chair);
 			
 			chair.SelfModulate = new Color(0,0,0,0);
 			Sprite2D chairsprite = new Sprite2D();

@@ -134,10 +134,10 @@ public partial class Npc : CharacterBody2D
                 } else {
                     ChangeState(States.IDLE);
                 }
-            } else if (state_timer >= state_cooldown || nav_agent.IsTargetReached()) {
+            } else if (current_state == States.SCARED && (state_timer >= state_cooldown || nav_agent.IsTargetReached())) {
 				// While scared, the flee point is rerolled every 0 to 1 seconds or on arrival,
 				// which gives the erratic running.
-				state_cooldown = GD.RandRange(0, 1);
+				state_cooldown = (float)GD.RandRange(0.0, 1.0);
 				state_timer = 0;
 				targ = NavigationServer2D.MapGetRandomPoint(navmap_id, 1, true);
 				UpdateTargetPosition(targ);

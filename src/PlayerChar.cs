@@ -297,7 +297,11 @@ public partial class PlayerChar : CharacterBody2D
 				currentTarget.StopTargeting();
 			currentTarget = null;
 		}
-		if (Velocity.X != 0 || Velocity.Y != 0)
+		if (sprite.Animation == "attack" && sprite.IsPlaying())
+		{
+			// Walking and standing wait until the attack animation has played out.
+		}
+		else if (Velocity.X != 0 || Velocity.Y != 0)
 		{
 			sprite.Play("default");
 		}

@@ -81,7 +81,13 @@ public static class Program
 		Add<CollisionShape2D>(player, "CollisionShape2D").Shape = new CircleShape2D { Radius = 20 };
 		Add<ColorRect>(Add<Node>(player, "DarkCanvas"), "MaskDarkness").Material = new ShaderMaterial();
 		Add<Camera2D>(player, "Camera2D");
-		Add<AnimatedSprite2D>(player, "AnimatedSprite2D");
+		// The walk animation loops; the attack plays its three frames once.
+		var frames = new SpriteFrames();
+		frames.AddAnimation("attack");
+		frames.SetAnimationLoop("attack", false);
+		var attack = Art("res://attack.png");
+		for (int i = 0; i < 3; i++) frames.AddFrame("attack", attack);
+		Add<AnimatedSprite2D>(player, "AnimatedSprite2D").SpriteFrames = frames;
 		var target = Add<Area2D>(player, "TargetRaycast");
 		target.CollisionMask = NpcLayer;
 		var ahead = Add<CollisionShape2D>(target, "CollisionShape2D");

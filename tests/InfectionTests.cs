@@ -87,10 +87,16 @@ public class InfectionTests
 	[Fact]
 	public void LevelPlacesTableAndChairsOnTheFloorAndSpawnsTheCrowd()
 	{
-		var tree = Game();
+		GD.Seed(7);
+		var tree = Run(Program.Start(), "click StartButton", "click InstructionScreen/RealStartButton", "wait 1");
+		// More chairs than the eight of the level, so that some random spots fall on others.
+		Node<Manager>(tree, "Manager").Set("max_chairs", 30);
+		Run(tree, "wait 2");
 		var pieces = Node<Node>(tree, "NavigationRegion2D").GetChildren().Select(area => (Polygon2D)area.GetChildren()[0]).ToList();
-		Assert.Equal(9, pieces.Count);
+		Assert.Equal(31, pieces.Count);
 		Assert.All(pieces.SelectMany(piece => piece.Polygon.Select(corner => piece.GlobalPosition + corner)), corner => Assert.True(OnFloor(corner)));
+		foreach (var chair in pieces.Skip(1))
+			Assert.All(pieces.Where(other => other != chair), other => Assert.DoesNotContain(chair.Polygon, corner => Geometry2D.IsPointInPolygon(chair.GlobalPosition + corner - other.GlobalPosition, other.Polygon)));
 		var crowd = Crowd(tree);
 		Assert.Equal(50, crowd.Count);
 		Assert.Equal(5, crowd.Count(n => n.infected));
@@ -211,12 +217,15 @@ public class InfectionTests
 		var sick = crowd.First(n => n.infected);
 		Attack(tree, sick);
 		Assert.True(sick.cured);
+		var sprite = Node<AnimatedSprite2D>(tree, "PlayerChar/AnimatedSprite2D");
+		Assert.Equal(("attack", true), (sprite.Animation, sprite.IsPlaying()));
 		Assert.True(bystander.GetNode<GpuParticles2D>("AnimatedSprite2D/VFX_Scared").Emitting);
 		var score = Node<Label>(tree, "PlayerChar/UI/scoreText");
 		Run(tree, "wait 10");
 		Assert.InRange(int.Parse(score.Text["Score: ".Length..]), 1, 19);
 		Run(tree, "wait 40");
 		Assert.Equal("Score: 20", score.Text);
+		Assert.False(sprite.IsPlaying());
 		var well = crowd.First(n => !n.infected && n.IsAlive());
 		Attack(tree, well);
 		Assert.False(well.IsAlive());

@@ -18,6 +18,20 @@ public class MaskPlayerTests
 		return MaskGame.Start();
 	}
 
+	// The player scene's children, but under a plain Node2D in place of the Player.
+	static SceneTree Unparented(params string[] children)
+	{
+		var scene = MaskGame.PlayerScene();
+		var tree = new SceneTree();
+		tree.Root.AddChild(tree.CurrentScene = new Node2D());
+		foreach (var child in children.Select(scene.GetNode))
+		{
+			scene.RemoveChild(child);
+			tree.CurrentScene.AddChild(child);
+		}
+		return tree;
+	}
+
 	static MaskPlayer Player(SceneTree tree) => tree.CurrentScene.GetNode<MaskPlayer>("PlayerChar");
 	static AnimationPlayer Animation(SceneTree tree) => tree.CurrentScene.GetNode<AnimationPlayer>("PlayerChar/AnimationPlayer");
 	static List<MaskSlimeBall> Balls(SceneTree tree) => tree.CurrentScene.GetChildren().OfType<MaskSlimeBall>().ToList();
@@ -71,6 +85,11 @@ public class MaskPlayerTests
 		var ability = Assert.Single(tree.CurrentScene.GetChildren().OfType<SlimeAbility>());
 		Assert.True(ability.active);
 		Assert.Equal(((Solverel::Player)tree.CurrentScene).SpawnPoint, ability.Position);
+
+		tree = Unparented("MaskManager", "PlayerChar");
+		Player(tree).Position = new Vector2(5, 6);
+		Run(tree, "press ui_ability", "wait 1", "release ui_ability", "wait 1");
+		Assert.Equal(new Vector2(5, 6), Assert.Single(tree.CurrentScene.GetChildren().OfType<SlimeAbility>()).Position);
 	}
 
 	[Fact]
@@ -121,5 +140,11 @@ public class MaskPlayerTests
 		Assert.Equal(Vector2.Zero, Player(tree).Position);
 		Assert.Empty(Balls(tree));
 		Assert.Equal("idle", Animation(tree).CurrentAnimation);
+
+		MaskManager.instance = null;
+		tree = Unparented("PlayerChar");
+		Run(tree, "press ui_right", "press ui_ability", "wait 60", "release ui_right", "release ui_ability", "wait 1");
+		Assert.Equal(10, Player(tree).Health());
+		Assert.Equal(256f, Player(tree).Position.X, 0.01f);
 	}
 }

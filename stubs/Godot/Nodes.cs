@@ -51,20 +51,46 @@ public partial class Sprite2D : Node2D
 	public bool FlipH { get; set; }
 }
 
+// Animations by name: how many frames each has and whether it loops. All play at Godot's default 5 frames a second.
+public partial class SpriteFrames : Resource
+{
+	readonly Dictionary<string, (int Frames, bool Loop)> animations = new() { ["default"] = (0, true) };
+
+	public void AddAnimation(string anim) => animations[anim] = (0, true);
+	public void SetAnimationLoop(string anim, bool loop) => animations[anim] = (animations[anim].Frames, loop);
+	public void AddFrame(string anim, Texture2D texture) => animations[anim] = (animations[anim].Frames + 1, animations[anim].Loop);
+	internal bool Ended(string anim, double time) => animations.TryGetValue(anim, out var a) && !a.Loop && time >= a.Frames / 5.0;
+}
+
+// An animation that does not loop stops at its end; one that the sprite's frames do not hold plays on.
 public partial class AnimatedSprite2D : Node2D
 {
 	bool playing;
+	double time;
 	public string Animation { get; set; } = "default";
+	public SpriteFrames SpriteFrames { get; set; }
 	public bool FlipH { get; set; }
 
+	// Another animation, or one that has ended, starts from its beginning; a paused one resumes.
 	public void Play(string name = null)
 	{
-		Animation = name ?? Animation;
+		name ??= Animation;
+		if (name != Animation || Ended()) time = 0;
+		Animation = name;
 		playing = true;
 	}
 
 	public void Pause() => playing = false;
 	public bool IsPlaying() => playing;
+
+	bool Ended() => SpriteFrames?.Ended(Animation, time) == true;
+
+	public override void _Process(double delta)
+	{
+		if (!playing) return;
+		time += delta;
+		playing = !Ended();
+	}
 }
 
 public partial class AnimationPlayer : Node

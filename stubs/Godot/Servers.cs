@@ -11,6 +11,7 @@ public static class GD
 	public static void Print(params object[] what) => Console.WriteLine(string.Concat(what));
 	public static uint Randi() => (uint)Rng.NextInt64(1L << 32);
 	public static int RandRange(int from, int to) => Rng.Next(from, to + 1);
+	public static double RandRange(double from, double to) => from + Rng.NextDouble() * (to - from);
 	public static void Seed(ulong seed) => Rng = new Random((int)seed);
 }
 
