@@ -33,6 +33,14 @@ public class InfectionTests
 	// From the title scene into a game whose crowd has spawned.
 	static SceneTree Play(SceneTree tree) => Run(tree, "click StartButton", "click InstructionScreen/RealStartButton", "wait 3");
 
+	// A game whose Manager has member set to value before the level is laid out and the crowd spawned.
+	static SceneTree GameWith(string member, int value)
+	{
+		var tree = Run(Program.Start(), "click StartButton", "click InstructionScreen/RealStartButton", "wait 1");
+		Node<Manager>(tree, "Manager").Set(member, value);
+		return Run(tree, "wait 2");
+	}
+
 	// Puts npc in front of the player, under the mouse, and attacks.
 	static void Attack(SceneTree tree, Npc npc)
 	{
@@ -88,10 +96,8 @@ public class InfectionTests
 	public void LevelPlacesTableAndChairsOnTheFloorAndSpawnsTheCrowd()
 	{
 		GD.Seed(7);
-		var tree = Run(Program.Start(), "click StartButton", "click InstructionScreen/RealStartButton", "wait 1");
 		// More chairs than the eight of the level, so that some random spots fall on others.
-		Node<Manager>(tree, "Manager").Set("max_chairs", 30);
-		Run(tree, "wait 2");
+		var tree = GameWith("max_chairs", 30);
 		var pieces = Node<Node>(tree, "NavigationRegion2D").GetChildren().Select(area => (Polygon2D)area.GetChildren()[0]).ToList();
 		Assert.Equal(31, pieces.Count);
 		Assert.All(pieces.SelectMany(piece => piece.Polygon.Select(corner => piece.GlobalPosition + corner)), corner => Assert.True(OnFloor(corner)));
@@ -106,9 +112,7 @@ public class InfectionTests
 	[Fact]
 	public void InfectedCountRoundsUp()
 	{
-		var tree = Run(Program.Start(), "click StartButton", "click InstructionScreen/RealStartButton", "wait 1");
-		Node<Manager>(tree, "Manager").Set("number_of_npcs", 45);
-		Run(tree, "wait 2");
+		var tree = GameWith("number_of_npcs", 45);
 		Assert.Equal(5, Crowd(tree).Count(n => n.infected));
 	}
 
