@@ -73,10 +73,10 @@ public partial class Manager : Node
 					// Polygon points are offsets from the table's position, so each corner is
 					// checked at its world spot.
 					Vector2 ppos = poly.GlobalPosition + p;
-					Vector2 closedpoint = NavigationServer2D.MapGetClosestPoint(navmap_id, ppos);
+					Vector2 closestpoint = NavigationServer2D.MapGetClosestPoint(navmap_id, ppos);
 					// A corner counts as on the walkable area only when the closest navigation
 					// point is the corner itself, at distance exactly zero.
-					if(closedpoint.DistanceTo(ppos) != 0)
+					if(closestpoint.DistanceTo(ppos) != 0)
 					{
 						valid = false;
 						break;
@@ -116,8 +116,8 @@ public partial class Manager : Node
 				foreach (Vector2 p in chair.Polygon)
 				{
 					Vector2 ppos = chair.GlobalPosition + p;
-					Vector2 closedpoint = NavigationServer2D.MapGetClosestPoint(navmap_id, ppos);
-					if(closedpoint.DistanceTo(ppos) != 0)
+					Vector2 closestpoint = NavigationServer2D.MapGetClosestPoint(navmap_id, ppos);
+					if(closestpoint.DistanceTo(ppos) != 0)
 					{
 						valid = false;
 						break;

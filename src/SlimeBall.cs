@@ -21,7 +21,7 @@ public partial class SlimeBall : Area2D
 	{
 		sprite = GetNode<Sprite2D>("Sprite2D");
 
-		BodyEntered += OnAreaEntered;
+		BodyEntered += OnBodyEntered;
 
 	}
 
@@ -42,13 +42,13 @@ public partial class SlimeBall : Area2D
 		}
 	}
 
-	void OnAreaEntered(Node2D area)
+	void OnBodyEntered(Node2D body)
 	{
-		GD.Print(area.Name);
-		if (area is PlayerChar)
+		GD.Print(body.Name);
+		if (body is PlayerChar)
 		{
 			GD.Print("Hit Player!");
-			((PlayerChar)area).TakeDamage();
+			((PlayerChar)body).TakeDamage();
 		}
 
 		// Freed on touching any body, not only a PlayerChar.
