@@ -4,7 +4,7 @@ using System.Collections.Generic;
 public partial class PlayerChar : CharacterBody2D
 {
 
-	public int remainingLife = 3;
+	public int remainingLife = MaxLife;
 	public const float Speed = 300.0f;
 	public const float TargetDistance = 50.0f;
 
@@ -18,9 +18,9 @@ public partial class PlayerChar : CharacterBody2D
 	public const float MaxMaskRadius = 0.25f;
 	public const float MaxMaskFeather = 0.1f;
 
-    private double maskPowerTime = 5.0;
-	private float maskRadius = 0.25f;
-	private float maskFeather = 0.1f;
+    private double maskPowerTime = MaxMaskPowerTime;
+	private float maskRadius = MaxMaskRadius;
+	private float maskFeather = MaxMaskFeather;
     private bool canEquipMask = true;
 	private bool showMaskVisual = false;
 
