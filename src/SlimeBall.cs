@@ -34,7 +34,7 @@ public partial class SlimeBall : Area2D
 		Vector2 movement = direction * movement_speed * (float)delta;
 		Position += movement;
 
-		life_time += (float)(delta);
+		life_time += (float)delta;
 		// Freed after five seconds of summed frame time, even if nothing was hit.
 		if (life_time >= 5)
 		{
